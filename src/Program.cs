@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.IO; // 添加这行，用于 Path.Combine
 using Microsoft.Win32; // 确保这行存在，用于注册表操作
+using System.Security.Principal;
 using System.Threading;
 
 namespace UrlOpener
@@ -37,6 +38,9 @@ namespace UrlOpener
 
         [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(IntPtr hObject);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool GetTokenInformation(IntPtr TokenHandle, int TokenInformationClass, IntPtr TokenInformation, int TokenInformationLength, out int ReturnLength);
 
         // 结构体定义
         [StructLayout(LayoutKind.Sequential)]
@@ -81,21 +85,41 @@ namespace UrlOpener
             Console.WriteLine("[UrlOpener] " + message); // 直接输出到控制台，便于调试
         }
 
+        // 令牌所属用户的 SID 字符串，失败时返回 null
+        static string GetUserSid(IntPtr hToken)
+        {
+            int length;
+            GetTokenInformation(hToken, 1, IntPtr.Zero, 0, out length); // 1 = TokenUser，第一次调用只取所需长度
+            IntPtr tokenUser = Marshal.AllocHGlobal(length);
+            try
+            {
+                // TOKEN_USER 以指向用户 SID 的指针开头
+                return GetTokenInformation(hToken, 1, tokenUser, length, out length) ? new SecurityIdentifier(Marshal.ReadIntPtr(tokenUser)).Value : null;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(tokenUser);
+            }
+        }
+
         // 获取默认浏览器路径的辅助方法
-        static string GetDefaultBrowserPath()
+        static string GetDefaultBrowserPath(IntPtr hToken)
         {
             Log("尝试从注册表获取默认浏览器路径...");
             try
             {
+                // 以 LocalSystem 运行时 HKCU 是服务账户的配置单元，因此按令牌用户的 SID 读取
+                // HKEY_USERS 下该用户的配置单元；用户自己的类注册 (<SID>_Classes) 优先于 HKCR
+                string userSid = GetUserSid(hToken);
                 // 优先查找 UserChoice 路径，因为它是用户实际选择的
-                using (RegistryKey userChoiceKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\http\\UserChoice"))
+                using (RegistryKey userChoiceKey = userSid == null ? null : Registry.Users.OpenSubKey(userSid + "\\Software\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\http\\UserChoice"))
                 {
                     if (userChoiceKey != null)
                     {
                         string progId = userChoiceKey.GetValue("Progid") as string;
                         if (!string.IsNullOrEmpty(progId))
                         {
-                            using (RegistryKey progIdKey = Registry.ClassesRoot.OpenSubKey(progId + "\\shell\\open\\command"))
+                            using (RegistryKey progIdKey = Registry.Users.OpenSubKey(userSid + "_Classes\\" + progId + "\\shell\\open\\command") ?? Registry.ClassesRoot.OpenSubKey(progId + "\\shell\\open\\command"))
                             {
                                 if (progIdKey != null)
                                 {
@@ -134,8 +158,8 @@ namespace UrlOpener
                 // This fallback is also reached when the UserChoice command has an unmatched
                 // quote.
                 Log("UserChoice 路径获取失败或未找到，回退到 HKEY_CLASSES_ROOT\\http。");
-                // 回退到通用的 HKEY_CLASSES_ROOT\http
-                string genericCommand = (string)Registry.GetValue("HKEY_CLASSES_ROOT\\http\\shell\\open\\command", "", null);
+                // 回退到通用的 HKEY_CLASSES_ROOT\http，用户自己的类注册优先
+                string genericCommand = (string)(Registry.GetValue("HKEY_USERS\\" + userSid + "_Classes\\http\\shell\\open\\command", "", null) ?? Registry.GetValue("HKEY_CLASSES_ROOT\\http\\shell\\open\\command", "", null));
                 if (!string.IsNullOrEmpty(genericCommand))
                 {
                     int startQuote = genericCommand.IndexOf('"');
@@ -219,7 +243,7 @@ namespace UrlOpener
                         targetToOpen.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     {
                         // 如果是URL，优先尝试直接启动默认浏览器
-                        string browserPath = GetDefaultBrowserPath();
+                        string browserPath = GetDefaultBrowserPath(hToken);
                         if (!string.IsNullOrEmpty(browserPath))
                         {
                             applicationPath = browserPath;
@@ -293,8 +317,9 @@ namespace UrlOpener
                     }
 
                     // CreateProcessAsUser can write into the command line buffer, so it is passed
-                    // as a mutable StringBuilder rather than a string.
-                    StringBuilder sbCommandLine = new StringBuilder(arguments);
+                    // as a mutable StringBuilder rather than a string. The child reads the first
+                    // token of the command line as its own name, so the quoted program comes first.
+                    StringBuilder sbCommandLine = new StringBuilder("\"" + applicationPath + "\" " + arguments);
                     STARTUPINFO startupInfo = new STARTUPINFO();
                     // The API uses cb to check the structure version and rejects a wrong size.
                     startupInfo.cb = Marshal.SizeOf(startupInfo);
@@ -332,6 +357,7 @@ namespace UrlOpener
                         Console.WriteLine("尝试启动的应用程序: " + applicationPath);
                         Console.WriteLine("命令行参数: " + arguments);
                         Log("CreateProcessAsUser 失败详情: Target=" + targetToOpen + ", SessionID=" + activeSessionId + ", AppToRun=" + applicationPath + ", Arguments=" + arguments + ", dwCreationFlags=" + creationFlags);
+                        Marshal.FreeHGlobal(startupInfo.lpDesktop);
                         return 2;
                     }
 

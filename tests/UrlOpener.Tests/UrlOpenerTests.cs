@@ -19,24 +19,32 @@ namespace UrlOpener.Tests
     {
         const string UserChoicePath = "Software\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\http\\UserChoice";
         const string TestProgId = "UrlOpenerTestHTML";
+        // The stand-in's console user owns the display's socket: here nobody, not the service.
+        const string UserSid = "S-1-22-1-65534";
 
         readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        readonly int display = new Random().Next(100, 30000);
 
         public UrlOpenerTests()
         {
             Directory.CreateDirectory(folder);
+            Directory.CreateDirectory("/tmp/.X11-unix");
+            File.WriteAllText("/tmp/.X11-unix/X" + display, "");
+            Process.Start("chown", "65534 /tmp/.X11-unix/X" + display).WaitForExit();
             ClearRegistry();
         }
 
         public void Dispose()
         {
             ClearRegistry();
+            File.Delete("/tmp/.X11-unix/X" + display);
             Directory.Delete(folder, true);
         }
 
         static void ClearRegistry()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(UserChoicePath, false);
+            Registry.Users.DeleteSubKeyTree(UserSid, false);
+            Registry.Users.DeleteSubKeyTree(UserSid + "_Classes", false);
             Registry.ClassesRoot.DeleteSubKeyTree(TestProgId, false);
             Registry.ClassesRoot.DeleteSubKeyTree("http", false);
         }
@@ -47,6 +55,12 @@ namespace UrlOpener.Tests
             {
                 key.SetValue(name, value);
             }
+        }
+
+        /// <summary>Sets CLASS\shell\open\command in the console user's own classes or in HKCR.</summary>
+        static void SetCommand(bool userClasses, string className, string command)
+        {
+            SetValue(userClasses ? Registry.Users : Registry.ClassesRoot, (userClasses ? UserSid + "_Classes\\" : "") + className + "\\shell\\open\\command", "", command);
         }
 
         static string Setting(string name)
@@ -91,7 +105,7 @@ namespace UrlOpener.Tests
             start.EnvironmentVariables.Remove("DISPLAY");
             if (withDisplay)
             {
-                start.EnvironmentVariables["DISPLAY"] = ":0";
+                start.EnvironmentVariables["DISPLAY"] = ":" + display;
             }
             using (Process process = Process.Start(start))
             {
@@ -112,15 +126,15 @@ namespace UrlOpener.Tests
         }
 
         [Theory]
-        [InlineData("chrome", "https://example.com/a", "--new-window\nhttps://example.com/a")]
-        [InlineData("msedge", "https://example.com/a", "--new-window\nhttps://example.com/a")]
-        [InlineData("firefox", "http://example.com/a", "-url\nhttp://example.com/a")]
-        [InlineData("opera", "https://example.com/a?q=\"x\"\\", "https://example.com/a?q=%22x%22\\")]
-        public void UrlOpensInUserChoiceBrowser(string browser, string url, string expected)
+        [InlineData("chrome", "https://example.com/a", "--new-window\nhttps://example.com/a", false)]
+        [InlineData("msedge", "https://example.com/a", "--new-window\nhttps://example.com/a", false)]
+        [InlineData("firefox", "http://example.com/a", "-url\nhttp://example.com/a", false)]
+        [InlineData("opera", "https://example.com/a?q=\"x\"\\", "https://example.com/a?q=%22x%22\\", true)]
+        public void UrlOpensInUserChoiceBrowser(string browser, string url, string expected, bool userClasses)
         {
             string browserPath = WriteRecorder(browser);
-            SetValue(Registry.CurrentUser, UserChoicePath, "Progid", TestProgId);
-            SetValue(Registry.ClassesRoot, TestProgId + "\\shell\\open\\command", "", "\"" + browserPath + "\" --single \"%1\"");
+            SetValue(Registry.Users, UserSid + "\\" + UserChoicePath, "Progid", TestProgId);
+            SetCommand(userClasses, TestProgId, "\"" + browserPath + "\" --single \"%1\"");
             int exitCode;
             Run(url, out exitCode);
             Assert.Equal(0, exitCode);
@@ -128,11 +142,12 @@ namespace UrlOpener.Tests
         }
 
         [Theory]
-        [InlineData("\"{0}\" \"%1\"")]
-        [InlineData("{0} %1")]
-        public void UrlWithoutUserChoiceOpensWithHttpCommand(string command)
+        [InlineData("\"{0}\" \"%1\"", false)]
+        [InlineData("{0} %1", false)]
+        [InlineData("\"{0}\" \"%1\"", true)]
+        public void UrlWithoutUserChoiceOpensWithHttpCommand(string command, bool userClasses)
         {
-            SetValue(Registry.ClassesRoot, "http\\shell\\open\\command", "", string.Format(command, WriteRecorder("browser")));
+            SetCommand(userClasses, "http", string.Format(command, WriteRecorder("browser")));
             int exitCode;
             Run("https://example.com/a", out exitCode);
             Assert.Equal(0, exitCode);
@@ -168,7 +183,7 @@ namespace UrlOpener.Tests
             Assert.Contains("未找到活动的控制台会话", Run("https://example.com/a", out exitCode, false));
             Assert.Equal(2, exitCode);
 
-            SetValue(Registry.ClassesRoot, "http\\shell\\open\\command", "", "\"" + Path.Combine(folder, "missing") + "\" \"%1\"");
+            SetCommand(false, "http", "\"" + Path.Combine(folder, "missing") + "\" \"%1\"");
             Assert.Contains("CreateProcessAsUser 失败。错误码: 2", Run("https://example.com/a", out exitCode));
             Assert.Equal(2, exitCode);
         }
