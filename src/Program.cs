@@ -1,8 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.IO; // 添加这行，用于 Path.Combine
-using Microsoft.Win32; // 确保这行存在，用于注册表操作
+using System.IO;
+using Microsoft.Win32;
 using System.Security.Principal;
 using System.Threading;
 
@@ -17,7 +17,7 @@ namespace UrlOpener
     {
         // P/Invoke declarations for Windows APIs (x64/Unicode version)
         [DllImport("kernel32.dll")]
-        private static extern uint WTSGetActiveConsoleSessionId(); // 这是关键！
+        private static extern uint WTSGetActiveConsoleSessionId();
 
         [DllImport("wtsapi32.dll", SetLastError = true)]
         private static extern bool WTSQueryUserToken(uint sessionId, out IntPtr phToken);
@@ -202,7 +202,6 @@ namespace UrlOpener
 
             try
             {
-                // 使用 WTSGetActiveConsoleSessionId，这才是正确的方式
                 uint activeSessionId = WTSGetActiveConsoleSessionId();
                 Log("WTSGetActiveConsoleSessionId 返回: " + activeSessionId);
 
